@@ -29,6 +29,7 @@ namespace SpeakerShare
                 comboBox1.SelectedIndex = Properties.Settings.Default.Device;
             }
             catch (ArgumentOutOfRangeException) { }
+            textBox1.Text = Properties.Settings.Default.Host;
             format = new WaveFormat();
             format.BitsPerSample = 16;
             format.Channels = 2;
