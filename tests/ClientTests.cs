@@ -1,4 +1,5 @@
 using System;
+using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Net;
@@ -51,7 +52,8 @@ public class ClientTests
         Connect(client, 0);
         using (TcpClient peer = Server.AcceptTcpClient())
         {
-            byte[] received = Receive(peer, 2 * 44100 + 10);
+            peer.ReceiveTimeout = 5000;
+            byte[] received = new BinaryReader(peer.GetStream()).ReadBytes(2 * 44100 + 10);
             Assert.Equal(Enumerable.Range(0, received.Length).Select(i => Sound[i % Sound.Length]), received);
             Assert.Equal("Connected", On(client, () => client.Controls["button1"].Text));
             Assert.True(On(client, () => client.Controls["button2"].Visible));
@@ -153,24 +155,14 @@ public class ClientTests
         Assert.True(On(client, done));
     }
 
-    static byte[] Receive(TcpClient peer, int count)
-    {
-        var data = new byte[count];
-        peer.ReceiveTimeout = 5000;
-        for (int done = 0; done < count; )
-        {
-            int n = peer.GetStream().Read(data, done, count - done);
-            Assert.NotEqual(0, n);
-            done += n;
-        }
-        return data;
-    }
-
-    // Reads until the client ends the stream; a stream that goes on fails with a time-out.
+    // Reads until the client ends the stream, which must happen within five seconds.
     static void Drain(TcpClient peer)
     {
-        peer.ReceiveTimeout = 5000;
         var buffer = new byte[65536];
-        while (peer.GetStream().Read(buffer, 0, buffer.Length) > 0) { }
+        var watch = Stopwatch.StartNew();
+        while (peer.GetStream().Read(buffer, 0, buffer.Length) > 0)
+        {
+            Assert.True(watch.ElapsedMilliseconds < 5000);
+        }
     }
 }
