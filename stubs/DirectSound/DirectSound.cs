@@ -31,10 +31,7 @@ namespace Microsoft.DirectX.DirectSound
             foreach (string path in paths.Split(Path.PathSeparator))
             {
                 var device = new DeviceInformation { Description = Path.GetFileName(path), DriverGuid = Guid.NewGuid() };
-                lock (Files)
-                {
-                    Files[device.DriverGuid] = path;
-                }
+                Files[device.DriverGuid] = path;
                 devices.Add(device);
             }
         }
@@ -56,10 +53,7 @@ namespace Microsoft.DirectX.DirectSound
 
         public Capture(Guid driverGuid)
         {
-            lock (CaptureDevicesCollection.Files)
-            {
-                File = CaptureDevicesCollection.Files[driverGuid];
-            }
+            File = CaptureDevicesCollection.Files[driverGuid];
         }
     }
 
