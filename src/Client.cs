@@ -108,8 +108,16 @@ namespace SpeakerShare
             // Read from the capture buffer
             capBuffer.Start(true);
             int lastReadPos = 0;
+            int capturePos, readPos;
             while (true)
             {
+                // Waits until the device has captured the 44100 bytes from lastReadPos on.
+                do
+                {
+                    Thread.Sleep(10);
+                    capBuffer.GetCurrentPosition(out capturePos, out readPos);
+                }
+                while ((readPos - lastReadPos + desc.BufferBytes) % desc.BufferBytes < 44100);
                 try
                 {
                     // Blocks on the network write, so the loop runs no faster than the server

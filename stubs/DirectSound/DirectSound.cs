@@ -5,8 +5,8 @@
 using System;
 using System.Collections;
 using System.Collections.Generic;
+using System.Diagnostics;
 using System.IO;
-using System.Threading;
 
 namespace Microsoft.DirectX.DirectSound
 {
@@ -88,6 +88,8 @@ namespace Microsoft.DirectX.DirectSound
         private readonly CaptureBufferDescription desc;
         private readonly byte[] buffer;
         private readonly Stream device;
+        private Stopwatch clock;
+        private long captured;
 
         public CaptureBuffer(CaptureBufferDescription desc, Capture capture)
         {
@@ -109,25 +111,44 @@ namespace Microsoft.DirectX.DirectSound
         public void Start(bool looping)
         {
             device.Position = 0;
+            captured = 0;
+            clock = Stopwatch.StartNew();
         }
 
         /// <summary>
-        /// Waits as long as the device takes to capture count bytes, puts them into the buffer at
-        /// offset and writes that part of the buffer to stream.
+        /// Both positions are where capture has got to in the buffer.
+        /// </summary>
+        public void GetCurrentPosition(out int capturePosition, out int readPosition)
+        {
+            CatchUp();
+            capturePosition = readPosition = (int)(captured % buffer.Length);
+        }
+
+        /// <summary>
+        /// Writes count bytes of the buffer from offset to stream, as they are now, whether
+        /// captured yet or not.
         /// </summary>
         public void Read(int offset, Stream stream, int count, LockFlag flags)
         {
-            Thread.Sleep((int)(count * 1000L / desc.Format.AverageBytesPerSecond));
-            for (int done = 0; done < count; )
+            CatchUp();
+            stream.Write(buffer, offset, count);
+        }
+
+        // Puts into the buffer, looping round it, the bytes that the device has captured since
+        // Start at the format's rate.
+        private void CatchUp()
+        {
+            long due = clock.ElapsedMilliseconds * desc.Format.AverageBytesPerSecond / 1000;
+            while (captured < due)
             {
-                int n = device.Read(buffer, offset + done, count - done);
+                int at = (int)(captured % buffer.Length);
+                int n = device.Read(buffer, at, (int)Math.Min(due - captured, buffer.Length - at));
                 if (n == 0)
                 {
                     device.Position = 0;
                 }
-                done += n;
+                captured += n;
             }
-            stream.Write(buffer, offset, count);
         }
     }
 }
