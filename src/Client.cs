@@ -163,11 +163,15 @@ namespace SpeakerShare
         }
 
         /// <summary>
-        /// Each click starts a new worker thread. ClientThreadFunc disables the button on its first
+        /// Each click with a device chosen starts a new worker thread. ClientThreadFunc disables the button on its first
         /// step.
         /// </summary>
         private void button1_Click(object sender, EventArgs e)
         {
+            if (comboBox1.SelectedIndex < 0)
+            {
+                return;
+            }
             var thread = new Thread(ClientThreadFunc);
             thread.Start();
         }

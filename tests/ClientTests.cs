@@ -42,6 +42,10 @@ public class ClientTests
         Settings.Default.Device = 2;
         client = Show();
         Assert.Equal(-1, On(client, () => Devices(client).SelectedIndex));
+        // Connect with no device chosen starts nothing.
+        client.Invoke((MethodInvoker)(() => ((Button)client.Controls["button1"]).PerformClick()));
+        Thread.Sleep(1000);
+        Assert.True(On(client, () => client.Controls["button1"].Enabled));
         Close(client);
     }
 
