@@ -59,8 +59,10 @@ namespace SpeakerShare
         /// </summary>
         private void ClientThreadFunc()
         {
+            string host = null;
             this.Invoke(new MethodInvoker(delegate()
             {
+                host = textBox1.Text;
                 button1.Enabled = false;
                 textBox1.Enabled = false;
                 comboBox1.Enabled = false;
@@ -81,7 +83,7 @@ namespace SpeakerShare
             TcpClient client = new TcpClient();
             try
             {
-                client.Connect(textBox1.Text, Properties.Settings.Default.Port);
+                client.Connect(host, Properties.Settings.Default.Port);
                 // Settings are saved only after a successful connect.
                 this.Invoke(new MethodInvoker(delegate()
                 {
@@ -163,8 +165,7 @@ namespace SpeakerShare
         }
 
         /// <summary>
-        /// Each click with a device chosen starts a new worker thread. ClientThreadFunc disables the button on its first
-        /// step.
+        /// Each click with a device chosen disables the button and starts a new worker thread.
         /// </summary>
         private void button1_Click(object sender, EventArgs e)
         {
@@ -172,6 +173,7 @@ namespace SpeakerShare
             {
                 return;
             }
+            button1.Enabled = false;
             var thread = new Thread(ClientThreadFunc);
             thread.Start();
         }
