@@ -94,6 +94,9 @@ namespace SpeakerShare
             }
             catch (SocketException e)
             {
+                client.Close();
+                capBuffer.Dispose();
+                cap.Dispose();
                 MessageBox.Show(e.Message, "SpeakerShare Client - Error", MessageBoxButtons.OK, MessageBoxIcon.Error);
                 ResetGUI();
                 return;
@@ -137,6 +140,9 @@ namespace SpeakerShare
                 // multiple of 44100 (16 reads), so a read never runs past the end of the buffer.
                 lastReadPos %= desc.BufferBytes;
             }
+            client.Close();
+            capBuffer.Dispose();
+            cap.Dispose();
             ResetGUI();
         }
 

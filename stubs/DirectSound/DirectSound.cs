@@ -47,13 +47,17 @@ namespace Microsoft.DirectX.DirectSound
         }
     }
 
-    public class Capture
+    public class Capture : IDisposable
     {
         internal readonly string File;
 
         public Capture(Guid driverGuid)
         {
             File = CaptureDevicesCollection.Files[driverGuid];
+        }
+
+        public void Dispose()
+        {
         }
     }
 
@@ -83,7 +87,7 @@ namespace Microsoft.DirectX.DirectSound
         public int BufferBytes;
     }
 
-    public class CaptureBuffer
+    public class CaptureBuffer : IDisposable
     {
         private readonly CaptureBufferDescription desc;
         private readonly byte[] buffer;
@@ -132,6 +136,11 @@ namespace Microsoft.DirectX.DirectSound
         {
             CatchUp();
             stream.Write(buffer, offset, count);
+        }
+
+        public void Dispose()
+        {
+            device.Dispose();
         }
 
         // Puts into the buffer, looping round it, the bytes that the device has captured since
