@@ -180,8 +180,7 @@ namespace SpeakerShare
                 return;
             }
             button1.Enabled = false;
-            var thread = new Thread(ClientThreadFunc);
-            thread.Start();
+            new Thread(ClientThreadFunc).Start();
         }
 
         private void textBox1_KeyDown(object sender, KeyEventArgs e)
