@@ -196,7 +196,7 @@ namespace SpeakerShare
             sock.Close();
         }
 
-        private IContainer components;
+        private IContainer components = null;
         private TextBox textBox1;
         private Button button1;
         private ComboBox comboBox1;
